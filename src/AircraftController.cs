@@ -216,8 +216,8 @@ public class AircraftController : MonoBehaviour
         set
         {
             systemFailure = value;
-            // Clearing the failure sends None.
-            SendWarningEventMessage(value ? AircraftSounds.WarnType.SystemFailure : AircraftSounds.WarnType.None);
+            // Clearing the failure sends SystemRestored.
+            SendWarningEventMessage(value ? AircraftSounds.WarnType.SystemFailure : AircraftSounds.WarnType.SystemRestored);
         }
     }
     public Vector3 WindForce { get; set; }
