@@ -381,6 +381,7 @@ public class JobTests
         Assert.Contains(thunder.gameObject, Object.FindObjectsOfType<GameObject>());
         e.Run(0.2f);
         Assert.DoesNotContain(thunder.gameObject, Object.FindObjectsOfType<GameObject>());
+        Assert.Null(thunder.GetComponent<AudioSource>());
     }
 
     [Fact]
