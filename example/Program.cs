@@ -30,7 +30,10 @@ public class Example
     public static Example Build()
     {
         foreach (GameObject old in Object.FindObjectsOfType<GameObject>())
+        {
+            old.SendMessage("OnDestroy", SendMessageOptions.DontRequireReceiver);
             Object.Destroy(old);
+        }
         Useful.UseTouchControls = false;
         Input.axes.Clear();
         Input.keysDown.Clear();

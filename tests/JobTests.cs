@@ -197,6 +197,7 @@ public class JobTests
         Assert.Equal(0.4f, engine.pitch, 3);
         Assert.Equal(0.1f, engine.volume, 3);
         Assert.Equal(0.5f, wind.volume, 3);
+        Assert.Equal(0f, engine.pan);                       // -99 is centred
         Input.axes["Throttle"] = 1;
         e.Run(2);
         Assert.Equal(2f, engine.pitch, 3);

@@ -14,6 +14,8 @@ public class RuleTests
         e.Aircraft.rigidbody.velocity = new Vector3(0, 0, 277.78f);
         e.Frame();
         Assert.Equal(0.5f, e.Aircraft.VibrationFactor, 2);
+        e.Run(0.3f);
+        Assert.Equal("speedCriticalSound", e.Voice());
     }
 
     [Theory]

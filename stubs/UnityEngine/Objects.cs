@@ -32,14 +32,15 @@ namespace UnityEngine
     {
         public string name;
 
-        /// <summary>Removes a component from its GameObject, or a GameObject from the scene.</summary>
+        /// <summary>Removes a component from its GameObject, or a GameObject from the scene; null is no object.</summary>
         public static void Destroy(Object obj)
         {
             var go = obj as GameObject;
+            var component = obj as Component;
             if (go != null)
                 GameObject.scene.Remove(go);
-            else
-                ((Component)obj).gameObject.components.Remove((Component)obj);
+            else if (component != null)
+                component.gameObject.components.Remove(component);
         }
 
         /// <summary>The GameObjects in the scene and their components that are a T.</summary>
