@@ -432,8 +432,8 @@ public class AircraftController : MonoBehaviour
             var localForwardY0 = transform.InverseTransformDirection(forwardY0);
             PitchAngle = Mathf.Atan2(localForwardY0.y, localForwardY0.z);
 
-            var localLateral = Vector3.Cross(Vector3.up, forwardY0);
-            var localLateralY0 = transform.InverseTransformDirection(localLateral);
+            var lateralY0 = Vector3.Cross(Vector3.up, forwardY0);
+            var localLateralY0 = transform.InverseTransformDirection(lateralY0);
             RollAngle = Mathf.Atan2(localLateralY0.y, localLateralY0.x);
         }
     }
@@ -468,8 +468,8 @@ public class AircraftController : MonoBehaviour
             // Squaring the nose/velocity alignment makes the returned value, which scales control
             // torque, fall off quickly in a sideslip.
             var factor = Mathf.InverseLerp(stallSpeed*0.5f, (stallSpeed + takeOffSpeed)*0.5f, ForwardSpeed);
-            var dotty = Vector3.Dot(transform.forward, rigidbody.velocity.normalized)*factor;
-            dotty *= dotty;
+            var alignment = Vector3.Dot(transform.forward, rigidbody.velocity.normalized)*factor;
+            alignment *= alignment;
 
             // In version 2 with the gear down there is no realignment up to the stall/takeoff
             // midpoint, and full realignment only at fullLiftSpeed.
@@ -484,7 +484,7 @@ public class AircraftController : MonoBehaviour
             // Lerp clamps its factor to 1, so at high speed the realignment is complete in one
             // step.
             rigidbody.velocity = Vector3.Lerp(rigidbody.velocity, transform.forward*ForwardSpeed, 
-                                              dotty*ForwardSpeed*aeroMul);
+                                              alignment*ForwardSpeed*aeroMul);
 
             if (ForwardSpeed > 0.01f)
             {
@@ -494,7 +494,7 @@ public class AircraftController : MonoBehaviour
                                                       Quaternion.LookRotation(rigidbody.velocity, transform.up), 
                                                       aeroMul);
             }
-            return dotty;
+            return alignment;
         }
         return 0f;
     }
@@ -517,10 +517,10 @@ public class AircraftController : MonoBehaviour
             {
                 var pitchSign = Mathf.Sign(PitchAngle);
                 // Correction is strongest when level and fades to zero at autoPitchMaxAngle. The
-                // Clamp01 term ramps it in over the first degree. Example: max 10°, pitch 5°: tmp
-                // 0.5, so the magnitude is 0.5·0.1 = 0.05.
-                var tmp = Mathf.Max(0f, (autoPitchMaxAngle - pitchSign*PitchAngle) / autoPitchMaxAngle);
-                PitchInput = -pitchSign*tmp*autoPitchLevel*Mathf.Clamp01(pitchSign*PitchAngle*Mathf.Rad2Deg);
+                // Clamp01 term ramps it in over the first degree. Example: max 10°, pitch 5°:
+                // strength 0.5, so the magnitude is 0.5·0.1 = 0.05.
+                var strength = Mathf.Max(0f, (autoPitchMaxAngle - pitchSign*PitchAngle) / autoPitchMaxAngle);
+                PitchInput = -pitchSign*strength*autoPitchLevel*Mathf.Clamp01(pitchSign*PitchAngle*Mathf.Rad2Deg);
             }
 
             PitchInput -= Mathf.Abs(bankedTurnAmount*bankedTurnAmount*autoTurnPitch);
@@ -556,21 +556,20 @@ public class AircraftController : MonoBehaviour
         tq += -RollInput * rollEffect * transform.forward;
         tq += bankedTurnAmount * bankedTurnEffect * transform.up;
 
-        // Vibration torque, not time. It is not scaled by aeroFactor, so it acts even at low
-        // alignment.
-        Vector3 dt = Vector3.zero;
+        // Not scaled by aeroFactor, so it acts even at low alignment.
+        Vector3 vibrationTorque = Vector3.zero;
         if (ForwardSpeed > maxSpeed)
         {
-            dt = VibrationFactor * transform.forward * Mathf.Sin(vibration) * amplitudeVibration;
+            vibrationTorque = VibrationFactor * transform.forward * Mathf.Sin(vibration) * amplitudeVibration;
             // At or above criticalSpeed a constant torque about the right axis is added on top of
             // the oscillation.
             if (VibrationFactor >= 1f)
             {
-                dt += amplitudeVibration * transform.right;
+                vibrationTorque += amplitudeVibration * transform.right;
             }
         }
 
-        rigidbody.AddTorque(tq*ForwardSpeed*aeroFactor + dt);
+        rigidbody.AddTorque(tq*ForwardSpeed*aeroFactor + vibrationTorque);
     }
 
     private void CalculateAltitudeAndGroundDist()
