@@ -112,13 +112,12 @@ public class SmoothFollow : MonoBehaviour
 		Vector3 origin = Target.position;
 
 		Vector3 newDir = (trackOther.position - origin);
-		// This holds the plain distance, not its square, and is compared against half of Distance.
-		float sqrMag = newDir.magnitude;
-		if( sqrMag > Distance * 0.5f ) // If not visiable closely, rotation to trackOther
+		float dist = newDir.magnitude;
+		if( dist > Distance * 0.5f ) // If not visiable closely, rotation to trackOther
 		{
 						
 			// Drops the aim point so the camera looks down on trackOther at about 20 degrees.
-			float h = sqrMag * Mathf.Tan(20 * Mathf.Deg2Rad);
+			float h = dist * Mathf.Tan(20 * Mathf.Deg2Rad);
 			newDir = (trackOther.position - Vector3.up * h) - origin;
 			newDir.Normalize();
 
