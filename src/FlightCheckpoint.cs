@@ -14,7 +14,7 @@ public class FlightCheckpoint : MonoBehaviour
     }
 
     private static readonly Vector3 NonUniformScale = new Vector3(1, 1, 1.01f);
-    private const float DefaultInnerRigScale = 0.55f;
+    private const float DefaultInnerRingScale = 0.55f;
     /// <summary>
     /// anim runs from 1 to 0 in 1.2 s at this rate.
     /// </summary>
@@ -39,7 +39,7 @@ public class FlightCheckpoint : MonoBehaviour
             if (anim > 0)
             {
                 anim -= Time.deltaTime * StateChangeAnimSpeed;
-                InnerRing.localScale = (NonUniformScale * Mathf.Lerp(1, DefaultInnerRigScale, anim));
+                InnerRing.localScale = (NonUniformScale * Mathf.Lerp(1, DefaultInnerRingScale, anim));
             }
             else
             {
@@ -77,13 +77,13 @@ public class FlightCheckpoint : MonoBehaviour
             OuterRing.localEulerAngles = Vector3.zero;
             InnerRing.localEulerAngles = Vector3.zero;
             // Matches the inner ring size that the Active animation starts from.
-            InnerRing.localScale = NonUniformScale * DefaultInnerRigScale;
+            InnerRing.localScale = NonUniformScale * DefaultInnerRingScale;
             anim = 0;
         }
         else if(crtState != State.Disabled)
         {
             // Relies on the declared enum order. Disabled is final until a reset.
-            crtState = (State)crtState + 1;
+            crtState = crtState + 1;
             anim = 1;
         }
     }
